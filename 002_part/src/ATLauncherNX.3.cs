@@ -43,6 +43,85 @@ partial class ATLauncherNX
     return evidence;
   }
 
+  // ---------------- network and files ----------------
+  static int HttpGet(string url, int timeout, out string body) { return patchNetwork.GetText(url, timeout, out body); }
+  static string NoCache() { return "?t=" + DateTime.UtcNow.Ticks; }
+  static void NetLog(string m) { lock (netLogLock) LauncherDiagnostics.Record("net", m); }
+  static bool IsHostOrIp(string s)
+  {
+    if (string.IsNullOrEmpty(s)) return false;
+    UriHostNameType kind = Uri.CheckHostName(s);
+    return kind == UriHostNameType.Dns || kind == UriHostNameType.IPv4 || kind == UriHostNameType.IPv6;
+  }
+  // One entry a line: "host NAME", or an absolute http(s) mirror URL; # starts a comment.
+  static int ParseNetList(string text, List<string> mirrors, ref string host)
+  {
+    foreach (string raw in (text ?? "").Replace("\r", "").Split('\n'))
+    {
+      string line = raw.Trim();
+      if (line.Length == 0 || line.StartsWith("#")) continue;
+      string[] f = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+      if (f.Length == 2 && f[0].Equals("host", StringComparison.OrdinalIgnoreCase))
+      { if (IsHostOrIp(f[1])) host = f[1]; continue; }
+      Uri u;
+      if (!Uri.TryCreate(line, UriKind.Absolute, out u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)) continue;
+      string m = line.TrimEnd('/');
+      if (!mirrors.Exists(x => string.Equals(x, m, StringComparison.OrdinalIgnoreCase))) mirrors.Add(m);
+    }
+    return mirrors.Count;
+  }
+  static void LoadNet(string root)
+  {
+    Mirrors.Clear();
+    string host = null;
+    if (EnvPatchUrl != null) Mirrors.Add(EnvPatchUrl.TrimEnd('/'));
+    else
+    {
+      try { ParseNetList(File.ReadAllText(Path.Combine(root, MirrorsCache), Encoding.UTF8), Mirrors, ref host); } catch { }
+      foreach (string m in DefaultMirrors)
+        if (!Mirrors.Exists(x => string.Equals(x, m, StringComparison.OrdinalIgnoreCase))) Mirrors.Add(m);
+    }
+    if (IsHostOrIp(EnvGameHost)) GameHost = EnvGameHost;
+    else if (host != null) GameHost = host;
+  }
+  static string LocalVersion(string root)
+  {
+    try { string v = File.ReadAllText(Path.Combine(root, "nxversion.txt")).Trim(); return v.Length > 0 ? v : null; }
+    catch { return null; }
+  }
+  static string LocalVariant(string root)
+  {
+    try { return File.ReadAllText(Path.Combine(root, "nxvariant.txt")).Trim().Equals("sd", StringComparison.OrdinalIgnoreCase) ? "sd" : "hd"; }
+    catch { return "hd"; }
+  }
+  // Dotted versions in numeric order: 1.0.10 comes after 1.0.9.
+  static int VerCmp(string a, string b)
+  {
+    string[] x = a.Split('.'), y = b.Split('.');
+    for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
+    {
+      long p = 0, q = 0;
+      if (i < x.Length) long.TryParse(x[i], out p);
+      if (i < y.Length) long.TryParse(y[i], out q);
+      if (p != q) return p.CompareTo(q);
+    }
+    return 0;
+  }
+  static string Sha1(string path) { return LauncherFiles.Hash(path, true); }
+  // Both callers run while the install journal exists, which keeps the backups beside its cache.
+  static void Replace(string temporary, string destination)
+  {
+    LauncherFiles.Replace(installRoot, temporary, destination, LauncherInstall.BackupDirectory(installRoot));
+  }
+  static string NxUrl(string v) { return PatchUrl + "/nx/" + v; }
+  // Runs a on the UI thread; the headless runs have no form and skip it.
+  static void Safe(Action a)
+  {
+    Form f = form;
+    if (f == null || f.IsDisposed || !f.IsHandleCreated) return;
+    try { f.BeginInvoke(a); } catch (InvalidOperationException) { }
+  }
+
   static List<Pack> ReadIndex(string v)
   {
     string root = LauncherPaths.Root(AppDomain.CurrentDomain.BaseDirectory);

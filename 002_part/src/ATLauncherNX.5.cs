@@ -184,6 +184,65 @@ partial class ATLauncherNX
     }
   }
 
+  // ---------------- game configuration and language ----------------
+  // Config/SoundConfig.dat: "Key=Value" lines (Resolution, FullScreenMode, Language).
+  static string CfgFile() { return Path.Combine(installRoot, "Config", "SoundConfig.dat"); }
+  static bool CfgIs(string line, string key)
+  {
+    var eq = line.IndexOf('=');
+    return eq > 0 && line.Substring(0, eq).Trim().Equals(key, StringComparison.OrdinalIgnoreCase);
+  }
+  static string CfgGet(string[] lines, string key)
+  {
+    foreach (var l in lines) if (CfgIs(l, key)) return l.Substring(l.IndexOf('=') + 1).Trim();
+    return null;
+  }
+  static string[] CfgLines()
+  {
+    try { return File.ReadAllLines(CfgFile(), Encoding.Default); } catch { return new string[0]; }
+  }
+  // Sets one key and keeps every other line; creates Config/ and the file when missing.
+  static void CfgSet(string key, string value)
+  {
+    var lines = new List<string>(File.Exists(CfgFile()) ? File.ReadAllLines(CfgFile(), Encoding.Default) : new string[0]);
+    var i = lines.FindIndex(l => CfgIs(l, key));
+    if (i >= 0) lines[i] = key + "=" + value; else lines.Add(key + "=" + value);
+    Directory.CreateDirectory(Path.GetDirectoryName(CfgFile()));
+    File.WriteAllLines(CfgFile(), lines.ToArray(), Encoding.Default);
+  }
+  static string LangOf(string code) { return code == "RUS" ? "ru" : code == "SPA" ? "es" : "en"; }
+  static string UiLangCode() { return lang == "ru" ? "RUS" : lang == "es" ? "SPA" : "ESP"; }
+  static string CurrentGameLang()
+  {
+    var v = CfgGet(CfgLines(), "Language");
+    foreach (var kv in GameLangs) if (string.Equals(kv.Value, v, StringComparison.OrdinalIgnoreCase)) return kv.Value;
+    return UiLangCode();
+  }
+  // The game starts in the language the header shows.
+  static void ApplyGameLang()
+  {
+    try { CfgSet("Language", UiLangCode()); }
+    catch (Exception e) { LauncherDiagnostics.Record("game-lang", e.Message); }
+  }
+  static void LoadSettings()
+  {
+    var cfg = CfgLines();
+    var screen = Screen.PrimaryScreen.Bounds;
+    var list = new List<int[]>();
+    foreach (var r in new[] { new[] { 1024, 768 }, new[] { 1280, 720 }, new[] { 1366, 768 }, new[] { 1600, 900 }, new[] { 1920, 1080 } })
+      if (list.Count == 0 || (r[0] <= screen.Width && r[1] <= screen.Height)) list.Add(r);
+    resIdx = 0;
+    var m = Regex.Match(CfgGet(cfg, "Resolution") ?? "", "^([0-9]{1,5})x([0-9]{1,5})$");
+    if (m.Success)
+    {
+      int w = int.Parse(m.Groups[1].Value), h = int.Parse(m.Groups[2].Value);
+      resIdx = list.FindIndex(r => r[0] == w && r[1] == h);
+      if (resIdx < 0) { list.Add(new[] { w, h }); resIdx = list.Count - 1; }
+    }
+    ResList = list.ToArray();
+    fullScreen = CfgGet(cfg, "FullScreenMode") == "1";
+  }
+
   static bool FullPending(string root)
   {
     try { return File.Exists(Path.Combine(root, FullState)); } catch { return true; }
@@ -230,7 +289,6 @@ partial class ATLauncherNX
     return l == "atlauncher_nx.exe" || l == "nxversion.txt" || l == "nxvariant.txt" || l == MirrorsCache || l == "nxsetup.txt" || l.StartsWith(FullWork) || l == "nxinstall.pending" || l == "nxupdate" || l.StartsWith("nxupdate/");
   }
 
-  sealed class FullFile { public string Sha; public long Size; public string Rel; public bool Once; }
   static List<FullFile> ParseFull(string text, out string version)
   {
     version = null;

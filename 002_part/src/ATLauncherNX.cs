@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
@@ -11,6 +12,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -354,6 +356,65 @@ partial class ATLauncherNX
         if (HitAt(P(e)) != null) return;
         // Окно перетаскивается за шапку высотой 64 px.
         if (e.Button == MouseButtons.Left && P(e).Y < 64) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 2, 0); }
+    }
+
+    static void MouseMoveAll(object sender, MouseEventArgs e)
+    {
+        string h = HitAt(P(e));
+        if (h == hover) return;
+        hover = h;
+        form.Cursor = h != null ? Cursors.Hand : Cursors.Default;
+        form.Invalidate();
+    }
+    static void ClickAll(object sender, MouseEventArgs e)
+    {
+        if (e.Button != MouseButtons.Left) return;
+        string h = HitAt(P(e));
+        if (h == null) return;
+        if (h == "close") { form.Close(); return; }
+        if (h == "min") form.WindowState = FormWindowState.Minimized;
+        else if (h == "settings" || h == "set_done") { showSettings = h == "settings" && !showSettings; settingsError = false; }
+        else if (h.StartsWith("set_"))
+        {
+            if (h == "set_full" || h == "set_window") fullScreen = h == "set_full";
+            else resIdx = int.Parse(h.Substring("set_res_".Length));
+            try
+            {
+                CfgSet("Resolution", ResList[resIdx][0] + "x" + ResList[resIdx][1]);
+                CfgSet("FullScreenMode", fullScreen ? "1" : "0");
+                settingsError = false;
+            }
+            catch (Exception ex) { settingsError = true; LauncherDiagnostics.Record("settings", ex.Message); }
+        }
+        else if (h.StartsWith("lang_"))
+        {
+            lang = LangOf(GameLangs[int.Parse(h.Substring(5))].Value);
+            ApplyGameLang();
+            if (statusKey != "") statusText = t(statusKey) + statusExtra;
+        }
+        else if (h == "play") { if (canPlay) RunGame(); }
+        else if (h == "verify")
+        {
+            if (phase != "ready") return;
+            // VerifyFilesCore counts on from these.
+            totalFiles = 0; doneFiles = 0; updatedFiles = 0; failedFiles = 0;
+            phase = "check";
+            new Thread(() => VerifyFiles(installRoot)) { IsBackground = true }.Start();
+        }
+        else if (h == "site") OpenShell(SiteUrl);
+        else if (h == "report") { string log = LauncherDiagnostics.Record("report", "log folder opened"); if (log != null) OpenShell(Path.GetDirectoryName(log)); }
+        else if (h.StartsWith("news"))
+        {
+            List<string[]> feed = news;
+            int i = int.Parse(h.Substring(4));
+            if (i < feed.Count && Regex.IsMatch(feed[i][0], "^https?://", RegexOptions.IgnoreCase)) OpenShell(feed[i][0]);
+        }
+        if (!form.IsDisposed) form.Invalidate();
+    }
+    static void OpenShell(string target)
+    {
+        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+        catch (Exception ex) { LauncherDiagnostics.Record("open", target + ": " + ex.Message); }
     }
 
     static Stream Res(string name) { return Assembly.GetExecutingAssembly().GetManifestResourceStream(name); }

@@ -22,7 +22,7 @@ internal sealed class PatchNetwork : IDisposable
     private readonly int connections;
     private readonly bool fast;
     private readonly Action<string> log;
-    private readonly int rate;
+    private readonly long rate;
     private readonly object clockLock = new object();
     private readonly Dictionary<string,int> attempts = new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
     private long nextByteTick;
@@ -32,7 +32,7 @@ internal sealed class PatchNetwork : IDisposable
 
     public PatchNetwork(Action<string> logger) : this(logger, BytesPerSecond, Connections) { }
     internal PatchNetwork(Action<string> logger, int bytesPerSecond) : this(logger, bytesPerSecond, Connections) { }
-    internal PatchNetwork(Action<string> logger, int bytesPerSecond, int connectionCount)
+    internal PatchNetwork(Action<string> logger, long bytesPerSecond, int connectionCount)
     {
         if (bytesPerSecond <= 0) throw new ArgumentOutOfRangeException("bytesPerSecond");
         if (connectionCount <= 0 || connectionCount > 64) throw new ArgumentOutOfRangeException("connectionCount");
