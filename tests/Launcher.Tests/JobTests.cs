@@ -215,7 +215,7 @@ public class JobTests
         }
         finally
         {
-            L.Get<Form>("form").Dispose();
+            if (L.Get<Form>("form") != null) L.Get<Form>("form").Dispose();
             L.Set("form", null);
             File.Delete(ndt);
             File.Delete(run);

@@ -157,16 +157,14 @@ public class RuleTests
     }
 
     [Fact]
-    public void CrashReportsGoToHttpsMirrorsOrTheOverride()
+    public void CrashReportsGoToHttpsMirrorsOnce()
     {
+        // The AO_CRASH_URL override is taken by the crash report job test.
         var mirrors = L.Get<List<string>>("Mirrors");
         mirrors.Clear();
         mirrors.AddRange(new[] { "https://a.example/", "http://b.example", "https://A.example" , "https://c.example" });
         var urls = (List<string>)L.Call("CrashUrls");
         Assert.Equal(new[] { "https://a.example/crash/upload", "https://A.example/crash/upload", "https://c.example/crash/upload", "https://update.gameportal.example/crash/upload" }, urls);
-        Environment.SetEnvironmentVariable("AO_CRASH_URL", "http://127.0.0.1:9/up");
-        try { Assert.Equal(new[] { "http://127.0.0.1:9/up" }, (List<string>)L.Call("CrashUrls")); }
-        finally { Environment.SetEnvironmentVariable("AO_CRASH_URL", null); }
     }
 
     [Fact]

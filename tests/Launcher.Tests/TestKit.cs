@@ -12,6 +12,8 @@ using System.Threading;
 static class L
 {
     const BindingFlags Any = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+    // The window tests share one X connection, opened before any test starts a process.
+    static L() { try { System.Windows.Forms.Screen.PrimaryScreen.ToString(); } catch { } }
     public static object Call(string name, params object[] args)
     {
         foreach (MethodInfo m in typeof(ATLauncherNX).GetMethods(Any))
