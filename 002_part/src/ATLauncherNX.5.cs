@@ -256,13 +256,13 @@ partial class ATLauncherNX
       // pending marker was already checked first and wins over both.
       if (LocalVersion(root) != null || File.Exists(Path.Combine(root, ExeName))) return false;
       if (File.Exists(Path.Combine(root, "nxsetup.txt"))) return true;
-      // Any folder other than Config or the full-install work folder, or any file not named like
-      // the launcher's own, means the folder holds something else and a full install is not
-      // started there.
+      // Any folder other than Config, the full-install work folder or the launcher's own
+      // nxlauncher-backup, or any file not named like the launcher's own, means the folder holds
+      // something else and a full install is not started there.
       foreach (var d in Directory.GetDirectories(root))
       {
         var n = Path.GetFileName(d).ToLowerInvariant();
-        if (n != "config" && n != FullWork) return false;
+        if (n != "config" && n != FullWork && n != "nxlauncher-backup") return false;
       }
       foreach (var f in Directory.GetFiles(root))
       {

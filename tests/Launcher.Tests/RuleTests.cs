@@ -52,6 +52,17 @@ public class RuleTests
         }
     }
 
+    [Theory]
+    [InlineData("nxlauncher-backup", true)] // left by the launcher's own self-update
+    [InlineData("Saves", false)]
+    public void FullInstallStartsOnlyInTheLaunchersOwnFolder(string folder, bool needed)
+    {
+        string root = L.Dir();
+        File.WriteAllText(Path.Combine(root, "ATLauncher_NX.exe"), "old launcher");
+        Directory.CreateDirectory(Path.Combine(root, folder));
+        Assert.Equal(needed, (bool)L.Call("NeedsFullInstall", root));
+    }
+
     [Fact]
     public void DeletesAndPayloadsSpareTheUpdaterState()
     {
