@@ -183,12 +183,12 @@ public class RuleTests
     {
         var mirrors = new List<string>();
         var args = new object[] { "# list\r\n\r\nhttps://one.example/\nHTTPS://ONE.example\nftp://two.example\nnot a url\nhttp://127.0.0.1:8080\nhost bad_host!\nhost 127.0.0.1\n", mirrors, "keep" };
-        int n = (int)typeof(ATLauncherNX).GetMethod("ParseNetList", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args);
+        int n = (int)L.Call("ParseNetList", args);
         Assert.Equal(2, n);
         Assert.Equal(new[] { "https://one.example", "http://127.0.0.1:8080" }, mirrors);
         Assert.Equal("127.0.0.1", args[2]);
         args = new object[] { "# nothing\nhost bad_host!\n", new List<string>(), "keep" };
-        Assert.Equal(0, typeof(ATLauncherNX).GetMethod("ParseNetList", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args));
+        Assert.Equal(0, L.Call("ParseNetList", args));
         Assert.Equal("keep", args[2]);
     }
 }
