@@ -15,9 +15,10 @@ internal static class WinTrust {
   IntPtr fp = Marshal.AllocHGlobal(Marshal.SizeOf(fi));
   try {
    Marshal.StructureToPtr(fi, fp, false);
-   // UI choice 2 shows no dialog, union choice 1 selects the file pointer, state action 1 verifies
-   // and keeps state, and flag 0x10 skips revocation checks.
-   var d = new Data { cbStruct = (uint)Marshal.SizeOf(typeof(Data)), dwUIChoice = 2, dwUnionChoice = 1, pFile = fp, dwStateAction = 1, dwProvFlags = 0x10 };
+   // UI choice 2 shows no dialog, revocation choice 1 checks the whole chain, union choice 1
+   // selects the file pointer, state action 1 verifies and keeps state, and flag 0x80 checks
+   // revocation on every certificate but the root.
+   var d = new Data { cbStruct = (uint)Marshal.SizeOf(typeof(Data)), dwUIChoice = 2, fdwRevocationChecks = 1, dwUnionChoice = 1, pFile = fp, dwStateAction = 1, dwProvFlags = 0x80 };
    int r = WinVerifyTrust(IntPtr.Zero, ref a, ref d);
    // State action 2 releases the state the first call left in hWVTStateData; its result is ignored
    // so r still reports the verification.
