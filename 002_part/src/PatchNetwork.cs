@@ -381,7 +381,7 @@ internal sealed class PatchNetwork : IDisposable
     {
         path = LauncherPaths.CheckAbsolute(path);
         return new FileStream(path, mode, FileAccess.Write,
-            mode == FileMode.CreateNew ? FileShare.None : FileShare.Read, 1024 * 1024);
+            mode == FileMode.CreateNew ? FileShare.None : FileShare.ReadWrite, 1024 * 1024);
     }
     public bool DownloadRanged(string url, string temporary, long expected, Action<long> progress, int attemptsHere, string logicalFile, long chunk, int parallel)
     {
@@ -393,6 +393,7 @@ internal sealed class PatchNetwork : IDisposable
         // This is the ceiling division. For example, expected 10 with chunk 4 gives 3 chunks.
         int chunks = (int)((expected + chunk - 1) / chunk);
         int next = -1, failed = 0, noRange = 0;
+        long kept = 0;
         Exception fatal = null;
         object fatalLock = new object();
         // The full length is allocated first so that each chunk can seek to its offset and write
@@ -417,6 +418,7 @@ internal sealed class PatchNetwork : IDisposable
                         // Return codes are 0 for done, 1 for failure, and 2 when the server
                         // ignored Range.
                         int ranged = Chunk(url, temporary, start, length, progress, attemptsHere, logicalFile + "#" + index);
+                        if (ranged == 0) Interlocked.Add(ref kept, length);
                         if (ranged == 2) Interlocked.Exchange(ref noRange, 1);
                         if (ranged != 0) { Interlocked.Exchange(ref failed, 1); break; }
                     }
@@ -447,9 +449,9 @@ internal sealed class PatchNetwork : IDisposable
                 ok = true; return true;
             }
         }
-        finally { if (!ok) { try { File.Delete(temporary); } catch { } } }
-        // The partial file has already been deleted by the finally block, so the plain download
-        // can create it new.
+        finally { if (!ok) { if (kept > 0 && progress != null) progress(-kept); try { File.Delete(temporary); } catch { } } }
+        // The partial file has already been deleted by the finally block, and the progress of its
+        // finished chunks taken back, so the plain download can create it new.
         if (noRange != 0) { Log("range not honoured, plain download " + Address(url)); return Download(url, temporary, expected, progress, attemptsHere, logicalFile); }
         return false;
     }

@@ -141,28 +141,44 @@ public class RuleTests
     [InlineData(3, false)]   // the body ends early
     public void DownloadKeepsOnlyTheIndexedLength(int served, bool withLength)
     {
-        var http = new HttpListener();
-        string url = "http://127.0.0.1:" + L.FreePort() + "/";
-        http.Prefixes.Add(url);
-        http.Start();
-        new Thread(() => {
-            try
-            {
-                for (;;)
-                {
-                    var c = http.GetContext();
-                    if (withLength) c.Response.ContentLength64 = served; else c.Response.SendChunked = true;
-                    c.Response.OutputStream.Write(new byte[served], 0, served);
-                    c.Response.Close();
-                }
-            }
-            catch { }
-        }) { IsBackground = true }.Start();
+        string url;
+        var http = L.Serve(c => {
+            if (withLength) c.Response.ContentLength64 = served; else c.Response.SendChunked = true;
+            c.Response.OutputStream.Write(new byte[served], 0, served);
+            c.Response.Close();
+        }, out url);
         try
         {
             string temp = Path.Combine(L.Dir(), "part.tmp");
             Assert.False(new PatchNetwork(null).Download(url + "000", temp, 5, null, 1));
             Assert.False(File.Exists(temp));
+        }
+        finally { http.Stop(); }
+    }
+
+    [Fact]
+    public void RangedDownloadWritesItsChunksAtOnce()
+    {
+        byte[] body = Enumerable.Range(0, 12).Select(i => (byte)i).ToArray();
+        string url;
+        // Each chunk's body arrives in two halves, so the workers hold the file open together.
+        var http = L.Serve(c => {
+            string[] range = c.Request.Headers["Range"].Substring(6).Split('-');
+            int from = int.Parse(range[0]), to = int.Parse(range[1]);
+            c.Response.StatusCode = 206;
+            c.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/12");
+            c.Response.ContentLength64 = to - from + 1;
+            c.Response.OutputStream.Write(body, from, 2);
+            c.Response.OutputStream.Flush();
+            Thread.Sleep(500);
+            c.Response.OutputStream.Write(body, from + 2, to - from - 1);
+            c.Response.Close();
+        }, out url);
+        try
+        {
+            string temp = Path.Combine(L.Dir(), "part.tmp");
+            Assert.True(new PatchNetwork(null).DownloadRanged(url + "000", temp, 12, null, 1, temp, 4, 3));
+            Assert.Equal(body, File.ReadAllBytes(temp));
         }
         finally { http.Stop(); }
     }

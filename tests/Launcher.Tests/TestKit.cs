@@ -61,6 +61,19 @@ static class L
         l.Stop();
         return p;
     }
+    /// <summary>Serves each request on a free loopback port through handle, each on a pool thread.</summary>
+    public static HttpListener Serve(Action<HttpListenerContext> handle, out string url)
+    {
+        var http = new HttpListener();
+        url = "http://127.0.0.1:" + FreePort() + "/";
+        http.Prefixes.Add(url);
+        http.Start();
+        new Thread(() => {
+            try { for (;;) { var c = http.GetContext(); ThreadPool.QueueUserWorkItem(_ => { try { handle(c); } catch { } }); } }
+            catch { }
+        }) { IsBackground = true }.Start();
+        return http;
+    }
     /// <summary>Runs the built launcher from a copy in dir, headless, and waits for it.</summary>
     public static void Run(string dir, string exeName, string args, Dictionary<string, string> env)
     {
