@@ -509,7 +509,7 @@ partial class ATLauncherNX
         List<Thread> workers = new List<Thread>();
         // Up to four workers, never more than there are items, and at least one. With an empty
         // list the single worker exits at once.
-        for (int i = 0; i < Math.Max(1, Math.Min(bases.Exists(FastHost) ? 4 : 4, work.Count)); i++)
+        for (int i = 0; i < Math.Max(1, Math.Min(bases.Exists(FastHost) ? CloudThreads : DlThreads, work.Count)); i++)
         {
             Thread th = new Thread(delegate ()
             {

@@ -124,7 +124,7 @@ partial class ATLauncherNX
     byte[] raw;
     using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
     {
-      var n = Math.Min(fs.Length, 512L * 1024);
+      var n = Math.Min(fs.Length, DiagMaxTail);
       var cut = fs.Length > n;
       fs.Seek(-n, SeekOrigin.End);
       // Reads at most the last 512 KiB, so a 2 MiB log yields bytes from 1.5 MiB to the end; a
@@ -286,7 +286,7 @@ partial class ATLauncherNX
   {
     var n = rel.Replace('\\', '/').TrimStart('/');
     var l = n.ToLowerInvariant();
-    return l == "atlauncher_nx.exe" || l == "nxversion.txt" || l == "nxvariant.txt" || l == MirrorsCache || l == "nxsetup.txt" || l.StartsWith(FullWork) || l == "nxinstall.pending" || l == "nxupdate" || l.StartsWith("nxupdate/");
+    return l == "atlauncher_nx.exe" || l == "nxversion.txt" || l == "nxvariant.txt" || l == MirrorsCache || l == "nxsetup.txt" || l.StartsWith(FullWork) || l == LauncherInstall.Marker || l == "nxupdate" || l.StartsWith("nxupdate/");
   }
 
   static List<FullFile> ParseFull(string text, out string version)
@@ -532,7 +532,7 @@ partial class ATLauncherNX
       var threads = new List<Thread>();
       // Up to four workers take the next index with Interlocked.Increment, so each file is handled
       // by exactly one thread.
-      for (var t2 = 0; t2 < Math.Min(4, Math.Max(1, todo.Count)); t2++)
+      for (var t2 = 0; t2 < Math.Min(FullThreads, Math.Max(1, todo.Count)); t2++)
       {
         var th = new Thread(delegate ()
           {
@@ -613,7 +613,7 @@ partial class ATLauncherNX
   }
   static void ServicePointManager_Setup()
   {
-    ServicePointManager.DefaultConnectionLimit = Math.Max(Math.Max(4, 4), 4);
+    ServicePointManager.DefaultConnectionLimit = Math.Max(Math.Max(DlThreads, CloudThreads), FullThreads);
     ServicePointManager.Expect100Continue = false;
   }
   static bool FullOne(string root, FullFile f, List<string> bases, string backups)

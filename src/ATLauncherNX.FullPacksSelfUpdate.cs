@@ -165,7 +165,7 @@ partial class ATLauncherNX {
             if(!match.Success||int.Parse(match.Groups[1].Value,CultureInfo.InvariantCulture)<=int.Parse(LauncherVersion.Substring(1),CultureInfo.InvariantCulture))return false;
             // The executable is fetched from a path keyed by its own hash, and it is limited to 8
             // MiB.
-            string hash=match.Groups[2].Value;byte[] executable=ReadLauncherUpdate("launcher/"+hash.ToLowerInvariant()+"/ATLauncher_NX.exe",8<<20);
+            string hash=match.Groups[2].Value;byte[] executable=ReadLauncherUpdate("launcher/"+hash.ToLowerInvariant()+"/ATLauncher_NX.exe",LauncherMaxBytes);
             staged=LauncherPaths.Inside(root,"ATLauncher_NX.update-"+Guid.NewGuid().ToString("N")+".exe");
             using(FileStream output=LauncherFiles.CreateNew(staged)){output.Write(executable,0,executable.Length);output.Flush(true);}
             if(LauncherFiles.Hash(staged,false)!=hash)throw new IOException("Launcher update hash mismatch.");

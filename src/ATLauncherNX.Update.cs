@@ -290,12 +290,12 @@ partial class ATLauncherNX
         sha = f[4].Trim().ToUpperInvariant(), url = baseUrl + "/" + f[1] + "/" };
       if (!int.TryParse(f[2], out k.parts) || !long.TryParse(f[3], out k.size))
         continue;
-      // A pack is kept only if its part count matches its size split into CrashMaxBody pieces:
-      // with CrashMaxBody 100 and size 250, (250-1)/100+1 = 3 parts. A row that disagrees is
+      // A pack is kept only if its part count matches its size split into PartSize pieces:
+      // with PartSize 100 and size 250, (250-1)/100+1 = 3 parts. A row that disagrees is
       // dropped instead of failing later in DownloadParts or PartLen.
       if (!Regex.IsMatch(k.ver, @"^\d{1,9}\.\d{1,9}\.\d{1,9}$") ||
           !Regex.IsMatch(k.sha, @"^[0-9A-F]{40}$") || k.size <= 0 || k.parts <= 0 ||
-          (k.size - 1) / CrashMaxBody + 1 != k.parts)
+          (k.size - 1) / PartSize + 1 != k.parts)
         continue;
       r.Add(k);
     }
@@ -521,10 +521,10 @@ partial class ATLauncherNX
   }
 
   /// <summary>
-  /// Only the last part can be short: with CrashMaxBody 100 and size 250, part 2 is 250-200 = 50
+  /// Only the last part can be short: with PartSize 100 and size 250, part 2 is 250-200 = 50
   /// bytes. ParseIndex guarantees that i is below parts, so the length stays positive.
   /// </summary>
-  static long PartLen(Pack k, int i) { return Math.Min(CrashMaxBody, k.size - (long)i * CrashMaxBody); }
+  static long PartLen(Pack k, int i) { return Math.Min(PartSize, k.size - (long)i * PartSize); }
 
   static bool DownloadParts(Pack k, string dir)
   {
@@ -540,9 +540,9 @@ partial class ATLauncherNX
     // Each fast part is fetched as perPart ranged chunks, so fewer threads are started when a part
     // needs several chunks; at least two run. With perPart 1 this gives 5 threads, with perPart 2
     // it gives 3, with 4 or more it gives 2.
-    int perPart = fast ? (int)((CrashMaxBody + chunk - 1) / chunk) : 1;
-    int threads_count = fast ? Math.Max(2, 4 / perPart + 1) : 4;
-    for (int c = 0; c < Math.Min(threads_count, k.parts); c++)
+    int perPart = fast ? (int)((PartSize + chunk - 1) / chunk) : 1;
+    int threadCount = fast ? Math.Max(2, CloudThreads / perPart + 1) : DlThreads;
+    for (int c = 0; c < Math.Min(threadCount, k.parts); c++)
     {
       var t = new Thread(delegate ()
       {
