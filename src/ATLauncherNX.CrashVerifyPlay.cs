@@ -65,26 +65,26 @@ partial class ATLauncherNX
             // Dumps older than 30 days are ignored, so an old leftover file is never sent.
             if ((DateTime.UtcNow - fi.LastWriteTimeUtc).TotalDays > 30)
                 return;
-            byte[] log0;
+            byte[] dump;
             // The share flags let the game keep writing or deleting the file while it is read.
             using (FileStream f = new FileStream(log, FileMode.Open, FileAccess.Read,
                        FileShare.ReadWrite | FileShare.Delete))
             {
-                log0 = new byte[f.Length];
+                dump = new byte[f.Length];
                 int done = 0, r;
-                while (done < log0.Length && (r = f.Read(log0, done, log0.Length - done)) > 0)
+                while (done < dump.Length && (r = f.Read(dump, done, dump.Length - done)) > 0)
                     done += r;
                 // A short read means the file shrank during the read; the dump is skipped rather
                 // than sent truncated.
-                if (done != log0.Length) return;
+                if (done != dump.Length) return;
             }
             // Only a file that starts with the minidump signature "MDMP" is treated as a crash
             // dump. An ordinary text log with this name is left alone.
-            if (!(log0[0] == 'M' && log0[1] == 'D' && log0[2] == 'M' && log0[3] == 'P'))
+            if (!(dump[0] == 'M' && dump[1] == 'D' && dump[2] == 'M' && dump[3] == 'P'))
                 return;
             string hash;
             using (SHA1 sha = SHA1.Create())
-                hash = BitConverter.ToString(sha.ComputeHash(log0)).Replace("-", "").ToLowerInvariant();
+                hash = BitConverter.ToString(sha.ComputeHash(dump)).Replace("-", "").ToLowerInvariant();
             // The state line records write time, size and hash. The check below matches on the
             // hash alone, so the same dump is never sent twice even if its timestamp changes.
             string ticket = fi.LastWriteTimeUtc.Ticks + " " + fi.Length + " " + hash;
@@ -110,7 +110,7 @@ partial class ATLauncherNX
                     byte[] magic = Encoding.ASCII.GetBytes("AOCR1\n");
                     gz.Write(magic, 0, magic.Length);
                     CrashRec(gz, "meta.json", Encoding.UTF8.GetBytes(meta));
-                    CrashRec(gz, "dump", log0);
+                    CrashRec(gz, "dump", dump);
                     CrashRec(gz, "ErrorLog.txt", Tail(Path.Combine(root, "Config", "ErrorLog.Txt"), 4096, root));
                     CrashRec(gz, "DUILog.txt", Tail(Path.Combine(root, "Config", "DUILog.txt"), 8192, root));
                 }
@@ -163,8 +163,8 @@ partial class ATLauncherNX
     static List<string> CrashUrls()
     {
         List<string> urls = new List<string>();
-        string ov = Environment.GetEnvironmentVariable("AO_CRASH_URL");
-        if (!string.IsNullOrEmpty(ov)) { urls.Add(ov); return urls; }
+        string overrideUrl = Environment.GetEnvironmentVariable("AO_CRASH_URL");
+        if (!string.IsNullOrEmpty(overrideUrl)) { urls.Add(overrideUrl); return urls; }
         List<string> hosts = new List<string>();
         // Mirrors may be unset or fail to copy; the default mirror is still added below.
         try { hosts.AddRange(Mirrors.ToArray()); } catch { }
@@ -291,22 +291,22 @@ partial class ATLauncherNX
             }
         }
         catch { }
-        const string os = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        const string osKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
         // Missing parts leave extra spaces inside the string; Trim only removes them at the ends.
-        string osver = (RegStr(os, "ProductName") + " " + RegStr(os, "DisplayVersion")
-            + " build " + RegStr(os, "CurrentBuild") + "." + RegStr(os, "UBR")).Trim();
+        string osver = (RegStr(osKey, "ProductName") + " " + RegStr(osKey, "DisplayVersion")
+            + " build " + RegStr(osKey, "CurrentBuild") + "." + RegStr(osKey, "UBR")).Trim();
         string windows = osver + (Environment.Is64BitOperatingSystem ? " x64" : " x86");
         List<string> gpus = new List<string>();
         try
         {
             // The display adapter device class. The first eight numbered subkeys are read, and any
             // that have no DriverDesc are skipped.
-            const string cls = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            const string adapters = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
             for (int i = 0; i < 8; i++)
             {
-                string desc = RegStr(cls + @"\" + i.ToString("0000"), "DriverDesc");
+                string desc = RegStr(adapters + @"\" + i.ToString("0000"), "DriverDesc");
                 if (desc.Length == 0) continue;
-                desc += " " + RegStr(cls + @"\" + i.ToString("0000"), "DriverVersion");
+                desc += " " + RegStr(adapters + @"\" + i.ToString("0000"), "DriverVersion");
                 // Identical adapters with the same driver version are listed once.
                 if (!gpus.Contains(desc)) gpus.Add(desc);
             }
@@ -330,17 +330,17 @@ partial class ATLauncherNX
         catch { }
         string gameLang = "";
         try { gameLang = CurrentGameLang(); } catch { }
-        StringBuilder m2 = new StringBuilder("{");
-        m2.Append("\"login\":").Append(J(login));
-        m2.Append(",\"game_version\":").Append(J(LocalVersion(root)));
-        m2.Append(",\"variant\":").Append(J(LocalVariant(root)));
-        m2.Append(",\"game_lang\":").Append(J(gameLang));
-        m2.Append(",\"launcher\":").Append(J(LauncherVersion));
-        m2.Append(",\"launcher_md5\":").Append(J(selfMd5));
-        m2.Append(",\"exe_md5\":").Append(J(exeMd5));
-        m2.Append(",\"windows\":").Append(J(windows));
-        m2.Append(",\"gpu\":").Append(J(string.Join(" | ", gpus.ToArray())));
-        return m2;
+        StringBuilder meta = new StringBuilder("{");
+        meta.Append("\"login\":").Append(J(login));
+        meta.Append(",\"game_version\":").Append(J(LocalVersion(root)));
+        meta.Append(",\"variant\":").Append(J(LocalVariant(root)));
+        meta.Append(",\"game_lang\":").Append(J(gameLang));
+        meta.Append(",\"launcher\":").Append(J(LauncherVersion));
+        meta.Append(",\"launcher_md5\":").Append(J(selfMd5));
+        meta.Append(",\"exe_md5\":").Append(J(exeMd5));
+        meta.Append(",\"windows\":").Append(J(windows));
+        meta.Append(",\"gpu\":").Append(J(string.Join(" | ", gpus.ToArray())));
+        return meta;
     }
 
     /// <summary>
@@ -379,13 +379,13 @@ partial class ATLauncherNX
             if (deadMirrors.Contains(host)) continue;
             string manifest = host + "/nx/" + variant + "/manifest.txt" + NoCache();
             string txt;
-            int mrc = HttpGet(manifest, 15000, out txt);
-            NetLog("manifest " + host + " -> " + mrc);
+            int code = HttpGet(manifest, 15000, out txt);
+            NetLog("manifest " + host + " -> " + code);
             // -1 marks a host as unreachable for the rest of the session. A 404 is remembered so
             // that, if no mirror has a manifest, the check can go on with an empty one.
-            if (mrc == -1) { deadMirrors.Add(host); continue; }
-            if (mrc == 404) { missing = true; continue; }
-            if (mrc != 200) continue;
+            if (code == -1) { deadMirrors.Add(host); continue; }
+            if (code == 404) { missing = true; continue; }
+            if (code != 200) continue;
             body = txt;
             verifyBase = host + "/nx/" + variant + "/files/";
             break;
@@ -429,9 +429,9 @@ partial class ATLauncherNX
             work.Add(new string[] { p[0].Trim().ToUpperInvariant(), p[1].Trim(), p[2].Trim() });
         }
         int nextItem = -1, processed = 0;
-        Action<string[]> one = delegate (string[] item)
+        Action<string[]> verifyOne = delegate (string[] item)
         {
-            string sha = item[0], fsz = item[1], rel = item[2];
+            string sha = item[0], size = item[1], rel = item[2];
             string dstFile;
             try { dstFile = LauncherInstall.PayloadPath(root, rel); }
             catch (Exception bad)
@@ -445,7 +445,7 @@ partial class ATLauncherNX
             {
                 // A size that cannot be parsed, or a read error, counts as a mismatch, so the file
                 // is downloaded again.
-                try { needs = new FileInfo(dstFile).Length != long.Parse(fsz) || Sha1(dstFile) != sha; }
+                try { needs = new FileInfo(dstFile).Length != long.Parse(size) || Sha1(dstFile) != sha; }
                 catch { needs = true; }
             }
             doneFiles = Interlocked.Increment(ref processed);
@@ -458,7 +458,7 @@ partial class ATLauncherNX
                 // path check never saw.
                 LauncherPaths.CheckAbsolute(dstFile + ".part");
                 string tmp = LauncherFiles.Unique(dstFile, ".part");
-                bool okdl = false;
+                bool verified = false;
                 Exception lastError = null;
                 // The mirror that served the manifest is tried first, then the other live mirrors.
                 List<string> downloadBases = new List<string> { verifyBase };
@@ -469,7 +469,7 @@ partial class ATLauncherNX
                     try
                     {
                         long exactLength;
-                        if (!long.TryParse(fsz, out exactLength) || exactLength < 0)
+                        if (!long.TryParse(size, out exactLength) || exactLength < 0)
                             throw new InvalidDataException("Invalid file length in manifest.");
                         bool downloaded = FastHost(host)
                             ? cloudNetwork.DownloadRanged(host + EscapePath(rel), tmp,
@@ -478,7 +478,7 @@ partial class ATLauncherNX
                                   (Action<long>)null, 1, dstFile);
                         if (!downloaded)
                             throw new IOException("File download failed.");
-                        if (Sha1(tmp) == sha) { okdl = true; break; }
+                        if (Sha1(tmp) == sha) { verified = true; break; }
                         // A hash mismatch deletes the temporary file and moves on to the next
                         // mirror without counting an error.
                         LauncherFiles.DeleteFile(root, tmp);
@@ -489,7 +489,7 @@ partial class ATLauncherNX
                         try { LauncherFiles.DeleteFile(root, tmp); } catch { }
                     }
                 }
-                if (!okdl)
+                if (!verified)
                 {
                     // Rethrowing sends the last mirror's error to the outer catch, so its message
                     // is shown next to the file name.
@@ -503,7 +503,7 @@ partial class ATLauncherNX
                 LauncherFiles.DeleteFile(root, tmp);
                 Interlocked.Increment(ref updatedFiles); StatusRaw(t("updated") + ": " + rel);
             }
-            catch (Exception we) { Interlocked.Increment(ref failedFiles); StatusRaw(rel + " — " + we.Message); }
+            catch (Exception error) { Interlocked.Increment(ref failedFiles); StatusRaw(rel + " — " + error.Message); }
             Safe(() => form.Invalidate());
         };
         List<Thread> workers = new List<Thread>();
@@ -518,7 +518,7 @@ partial class ATLauncherNX
                 // is handled by exactly one worker.
                 while ((idx = Interlocked.Increment(ref nextItem)) < work.Count)
                 {
-                    try { one(work[idx]); }
+                    try { verifyOne(work[idx]); }
                     catch (Exception ex)
                     {
                         Interlocked.Increment(ref failedFiles);

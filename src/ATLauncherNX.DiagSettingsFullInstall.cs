@@ -39,71 +39,71 @@ partial class ATLauncherNX
       {
       }
       var missed = new List<string[]>();
-      var tails2 = new Dictionary<string, byte[]>();
-      foreach (var g in logs)
+      var tails = new Dictionary<string, byte[]>();
+      foreach (var log in logs)
         try
         {
-          var fi = new FileInfo(g[1]);
+          var fi = new FileInfo(log[1]);
           if (!fi.Exists || fi.Length == 0 || DateTime.UtcNow - fi.LastWriteTimeUtc > TimeSpan.FromDays(30)) continue;
-          var tail = DiagTail(g[1], root);
+          var tail = DiagTail(log[1], root);
           if (tail == null || tail.Length == 0) continue;
-          string h;
-          using (var sha = SHA1.Create()) h = BitConverter.ToString(sha.ComputeHash(tail)).Replace("-", "").ToLowerInvariant();
-          string[] s;
-          if (sent.TryGetValue(g[0], out s))
+          string hash;
+          using (var sha = SHA1.Create()) hash = BitConverter.ToString(sha.ComputeHash(tail)).Replace("-", "").ToLowerInvariant();
+          string[] last;
+          if (sent.TryGetValue(log[0], out last))
           {
             // Unchanged content since the last send is skipped, and a changed tail still waits
             // until DiagMinGap has passed since that send, which limits uploads for logs that keep
             // growing.
-            if (s[0] == h) continue;
-            long t;
-            if (long.TryParse(s[1], out t) && DateTime.UtcNow.Ticks - t < DiagMinGap.Ticks) continue;
+            if (last[0] == hash) continue;
+            long ticks;
+            if (long.TryParse(last[1], out ticks) && DateTime.UtcNow.Ticks - ticks < DiagMinGap.Ticks) continue;
           }
-          missed.Add(new[] { g[0], h, fi.Length.ToString(CultureInfo.InvariantCulture), fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) });
-          tails2[g[0]] = tail;
+          missed.Add(new[] { log[0], hash, fi.Length.ToString(CultureInfo.InvariantCulture), fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) });
+          tails[log[0]] = tail;
         }
         catch
         {
         }
       if (missed.Count == 0) return;
-      var j = MetaBase(root);
-      j.Append(",\"kind\":\"diag\"");
-      j.Append(",\"screens\":").Append(J(ScreensInfo()));
-      j.Append(",\"game_resolution\":").Append(J(GameResolution(root)));
-      j.Append(",\"files\":[");
+      var json = MetaBase(root);
+      json.Append(",\"kind\":\"diag\"");
+      json.Append(",\"screens\":").Append(J(ScreensInfo()));
+      json.Append(",\"game_resolution\":").Append(J(GameResolution(root)));
+      json.Append(",\"files\":[");
       for (var i = 0; i < missed.Count; i++)
-        j.Append(i > 0 ? "," : "").Append("{\"name\":").Append(J(missed[i][0])).Append(",\"sha1\":").Append(J(missed[i][1])).Append(",\"file_size\":").Append(missed[i][2]).Append(",\"tail_size\":").Append(tails2[missed[i][0]].Length).Append(",\"mtime_utc\":").Append(J(missed[i][3])).Append('}');
-      j.Append(']');
-      j.Append(",\"sent_utc\":").Append(J(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)));
-      var meta = j.Append('}').ToString();
+        json.Append(i > 0 ? "," : "").Append("{\"name\":").Append(J(missed[i][0])).Append(",\"sha1\":").Append(J(missed[i][1])).Append(",\"file_size\":").Append(missed[i][2]).Append(",\"tail_size\":").Append(tails[missed[i][0]].Length).Append(",\"mtime_utc\":").Append(J(missed[i][3])).Append('}');
+      json.Append(']');
+      json.Append(",\"sent_utc\":").Append(J(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)));
+      var meta = json.Append('}').ToString();
       byte[] body;
-      using (var bodyMs = new MemoryStream())
+      using (var buffer = new MemoryStream())
       {
-        using (var z = new GZipStream(bodyMs, CompressionLevel.Optimal, true))
+        using (var gz = new GZipStream(buffer, CompressionLevel.Optimal, true))
         {
           // The body is a gzip stream starting with this ASCII header, then meta.json, then one
           // record per excerpt in the same order as the "files" array.
-          var hello = Encoding.ASCII.GetBytes("AOCR1\n");
-          z.Write(hello, 0, hello.Length);
-          CrashRec(z, "meta.json", Encoding.UTF8.GetBytes(meta));
-          foreach (var m in missed) CrashRec(z, m[0], tails2[m[0]]);
+          var magic = Encoding.ASCII.GetBytes("AOCR1\n");
+          gz.Write(magic, 0, magic.Length);
+          CrashRec(gz, "meta.json", Encoding.UTF8.GetBytes(meta));
+          foreach (var m in missed) CrashRec(gz, m[0], tails[m[0]]);
         }
-        body = bodyMs.ToArray();
+        body = buffer.ToArray();
       }
       // A body over CrashMaxBody counts as sent without any upload, so the same oversized excerpt
       // is recorded and not rebuilt on every check.
-      var sent2 = body.Length > CrashMaxBody;
-      if (!sent2) foreach (var u in CrashUrls())
+      var handled = body.Length > CrashMaxBody;
+      if (!handled) foreach (var url in CrashUrls())
         {
-          int gc = CrashPost(u, body, "diag");
-          NetLog("diag " + u + " -> " + gc);
+          int code = CrashPost(url, body, "diag");
+          NetLog("diag " + url + " -> " + code);
           // 400, 413 and 415 mean the server rejected this body for good, so it is marked sent
           // instead of being retried on other endpoints; 401 and 429 stop trying other endpoints
           // but leave it unsent for a later check.
-          if ((gc >= 200 && gc < 300) || gc == 400 || gc == 413 || gc == 415) { sent2 = true; break; }
-          if (gc == 401 || gc == 429) break;
+          if ((code >= 200 && code < 300) || code == 400 || code == 413 || code == 415) { handled = true; break; }
+          if (code == 401 || code == 429) break;
         }
-      if (sent2)
+      if (handled)
         try
         {
           // The whole state file is rewritten, keeping entries for logs not in this batch, so
@@ -143,17 +143,17 @@ partial class ATLauncherNX
       {
         var nl = Array.IndexOf(raw, (byte)10);
         if (nl < 0) return null;
-        var cut2 = new byte[raw.Length - nl - 1];
-        Array.Copy(raw, nl + 1, cut2, 0, cut2.Length);
-        raw = cut2;
+        var trimmed = new byte[raw.Length - nl - 1];
+        Array.Copy(raw, nl + 1, trimmed, 0, trimmed.Length);
+        raw = trimmed;
       }
     }
     var txt = Encoding.UTF8.GetString(raw);
-    var root2 = root.TrimEnd('\\');
+    var bare = root.TrimEnd('\\');
     // The install path is replaced with "<game>" to anonymise the excerpt; roots of three
     // characters or fewer, such as "C:\", are left alone because replacing them would rewrite
     // every absolute path.
-    if (root2.Length > 3) txt = txt.Replace(root2, "<game>");
+    if (bare.Length > 3) txt = txt.Replace(bare, "<game>");
     return Encoding.UTF8.GetBytes(txt);
   }
   static string ScreensInfo()
@@ -311,17 +311,17 @@ partial class ATLauncherNX
       }
       // Fields are split on the untrimmed line so tab positions are kept; any malformed line
       // rejects the whole list instead of installing part of it.
-      var parts2 = raw.TrimEnd('\r').Split('\t');
+      var fields = raw.TrimEnd('\r').Split('\t');
       long sz;
-      if (parts2.Length < 3 || !rxSha.IsMatch(parts2[0].Trim()) || !long.TryParse(parts2[1].Trim(), out sz) || sz < 0 || parts2[2].Trim().Length == 0)
+      if (fields.Length < 3 || !rxSha.IsMatch(fields[0].Trim()) || !long.TryParse(fields[1].Trim(), out sz) || sz < 0 || fields[2].Trim().Length == 0)
         throw new InvalidDataException("Invalid full.txt line.");
-      var rel = parts2[2].Trim().Replace('\\', '/');
+      var rel = fields[2].Trim().Replace('\\', '/');
       // Paths are compared ignoring case after backslashes become slashes, so "A\b" and "a/B"
       // count as duplicates.
       if (!seen.Add(rel)) throw new InvalidDataException("Duplicate path in full.txt.");
       // Hashes are stored in upper case to match Sha1 output and the journal text compared when
       // skipping files.
-      files.Add(new FullFile { Sha = parts2[0].Trim().ToUpperInvariant(), Size = sz, Rel = rel, Once = parts2.Length > 3 && parts2[3].Trim().ToLowerInvariant() == "once" });
+      files.Add(new FullFile { Sha = fields[0].Trim().ToUpperInvariant(), Size = sz, Rel = rel, Once = fields.Length > 3 && fields[3].Trim().ToLowerInvariant() == "once" });
     }
     if (version == null) throw new InvalidDataException("full.txt has no version.");
     return files;
@@ -340,22 +340,22 @@ partial class ATLauncherNX
         var st = HttpGet(l + NoCache(), 8000, out body);
         NetLog("full list " + l + " -> " + st);
         if (st != 200) continue;
-        var nm = new List<string>();
-        var th = DefaultGameHost;
-        if (ParseNetList(body, nm, ref th) == 0) continue;
+        var listed = new List<string>();
+        var host = DefaultGameHost;
+        if (ParseNetList(body, listed, ref host) == 0) continue;
         try
         {
-          var mp = Path.Combine(root, MirrorsCache);
+          var cache = Path.Combine(root, MirrorsCache);
           var n = body.Replace("\r\n", "\n").Trim() + "\n";
           // The cached list is rewritten only when its normalised text differs, which avoids
           // needless disk writes.
-          if (!File.Exists(mp) || File.ReadAllText(mp, Encoding.UTF8) != n) File.WriteAllText(mp, n, new UTF8Encoding(false));
+          if (!File.Exists(cache) || File.ReadAllText(cache, Encoding.UTF8) != n) File.WriteAllText(cache, n, new UTF8Encoding(false));
         }
         catch
         {
         }
-        if (!IsHostOrIp(EnvGameHost)) GameHost = th;
-        live = nm;
+        if (!IsHostOrIp(EnvGameHost)) GameHost = host;
+        live = listed;
         break;
       }
     }
@@ -370,13 +370,13 @@ partial class ATLauncherNX
     var done = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     try
     {
-      var p = Path.Combine(root, FullDone);
-      if (File.Exists(p)) foreach (var l in File.ReadAllLines(p, Encoding.UTF8))
+      var path = Path.Combine(root, FullDone);
+      if (File.Exists(path)) foreach (var l in File.ReadAllLines(path, Encoding.UTF8))
           {
-            var p2 = l.Split('\t');
+            var fields = l.Split('\t');
             // Journal keys are the relative path and the value is "SHA<TAB>size", matching the
             // form the install loop compares against.
-            if (p2.Length == 3) done[p2[2]] = p2[0].ToUpperInvariant() + "\t" + p2[1];
+            if (fields.Length == 3) done[fields[2]] = fields[0].ToUpperInvariant() + "\t" + fields[1];
           }
     }
     catch
@@ -416,7 +416,7 @@ partial class ATLauncherNX
     mood = "";
     Status("fullprep", "");
     Safe(delegate { form.Invalidate(); });
-    try { ServicePointManager_Setup(); } catch { }
+    try { SetupServicePoints(); } catch { }
     variant = LocalVariant(root);
     var mirrors = FullMirrorOrder(root);
 
@@ -425,9 +425,7 @@ partial class ATLauncherNX
     var srcList = Environment.GetEnvironmentVariable("AO_FULL_LIST");
     if (!string.IsNullOrEmpty(srcList))
     {
-      string vv;
-      list = ParseFull(File.ReadAllText(srcList, Encoding.UTF8), out vv);
-      ver = vv;
+      list = ParseFull(File.ReadAllText(srcList, Encoding.UTF8), out ver);
       baseUrl = mirrors[0];
     }
     else foreach (var m in mirrors)
@@ -440,10 +438,10 @@ partial class ATLauncherNX
         if (st != 200) continue;
         try
         {
-          string vv;
-          var l = ParseFull(body, out vv);
-          if (l.Count == 0) continue;
-          list = l; ver = vv; baseUrl = m; break;
+          string listVersion;
+          var parsed = ParseFull(body, out listVersion);
+          if (parsed.Count == 0) continue;
+          list = parsed; ver = listVersion; baseUrl = m; break;
         }
         catch (Exception ex) { LauncherDiagnostics.Record("full-list", m + ": " + ex.Message, null); }
       }
@@ -532,7 +530,7 @@ partial class ATLauncherNX
       var threads = new List<Thread>();
       // Up to four workers take the next index with Interlocked.Increment, so each file is handled
       // by exactly one thread.
-      for (var t2 = 0; t2 < Math.Min(FullThreads, Math.Max(1, todo.Count)); t2++)
+      for (var w = 0; w < Math.Min(FullThreads, Math.Max(1, todo.Count)); w++)
       {
         var th = new Thread(delegate ()
           {
@@ -548,8 +546,8 @@ partial class ATLauncherNX
               // interleave; AutoFlush makes each line durable enough to resume from.
               if (ok) lock (journalLock) log.WriteLine(f.Sha + "\t" + f.Size + "\t" + f.Rel);
               else { Interlocked.Increment(ref failed); Interlocked.Increment(ref failedFiles); }
-              var d2 = Interlocked.Increment(ref doneFiles);
-              if (d2 % 50 == 0) Safe(delegate { form.Invalidate(); });
+              var finished = Interlocked.Increment(ref doneFiles);
+              if (finished % 50 == 0) Safe(delegate { form.Invalidate(); });
             }
           })
         { IsBackground = true };
@@ -611,7 +609,7 @@ partial class ATLauncherNX
     {
     }
   }
-  static void ServicePointManager_Setup()
+  static void SetupServicePoints()
   {
     ServicePointManager.DefaultConnectionLimit = Math.Max(Math.Max(DlThreads, CloudThreads), FullThreads);
     ServicePointManager.Expect100Continue = false;

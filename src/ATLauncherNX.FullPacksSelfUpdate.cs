@@ -70,9 +70,9 @@ partial class ATLauncherNX {
     }
     private static List<FullFile> InstallFullPacks(string root,string version,string mirror,List<FullFile> todo){
         if(todo.Count==0)return todo;
-        string optional=Environment.GetEnvironmentVariable("AO_FULL_PACKS");
-        bool rehearsal=!string.IsNullOrEmpty(optional);
-        string baseUrl=rehearsal?optional.TrimEnd('/')+"/":mirror+"/nx/"+variant+"/fullpacks/"+version+"/";
+        string packsUrl=Environment.GetEnvironmentVariable("AO_FULL_PACKS");
+        bool rehearsal=!string.IsNullOrEmpty(packsUrl);
+        string baseUrl=rehearsal?packsUrl.TrimEnd('/')+"/":mirror+"/nx/"+variant+"/fullpacks/"+version+"/";
         string indexText;int code=HttpGet(baseUrl+"index.txt"+NoCache(),60000,out indexText);
         if(code!=200){
             // When AO_FULL_PACKS is set, a missing index is an error. Otherwise every file is
@@ -84,7 +84,7 @@ partial class ATLauncherNX {
         try{parts=ParseFullPackCatalog(indexText,version,todo);}
         catch(Exception e){LauncherDiagnostics.Record("full-packs",e.ToString());if(rehearsal)throw;return todo;}
         string work=LauncherPaths.Inside(root,"nxfull/packs/"+version);string backups=LauncherPaths.Inside(root,"nxfull/backups");
-        LauncherFiles.MakeDirectory(root,work);int next=-1;List<FullFile> failedParts=new List<FullFile>();object gate=new object();
+        LauncherFiles.MakeDirectory(root,work);int next=-1;List<FullFile> remaining=new List<FullFile>();object gate=new object();
         using(var journal=new StreamWriter(new FileStream(LauncherPaths.Inside(root,FullDone),FileMode.Append,FileAccess.Write,FileShare.Read),new UTF8Encoding(false))) {
             journal.AutoFlush=true;List<Thread> workers=new List<Thread>();
             for(int t=0;t<Math.Min(FullPackThreads,parts.Count);t++){
@@ -121,7 +121,7 @@ partial class ATLauncherNX {
                             // Files before the failing one were already installed and journaled.
                             // Only the rest of the part is handed back for the caller to retry
                             // another way.
-                            lock(gate)for(int i=installed;i<part.Files.Count;i++)failedParts.Add(part.Files[i]);
+                            lock(gate)for(int i=installed;i<part.Files.Count;i++)remaining.Add(part.Files[i]);
                         }finally{try{if(File.Exists(partial))File.Delete(partial);}catch{}}
                     }
                 };
@@ -129,8 +129,8 @@ partial class ATLauncherNX {
             }
             foreach(Thread worker in workers)worker.Join();
         }
-        if(rehearsal&&failedParts.Count>0)throw new IOException("Packed rehearsal paused with "+failedParts.Count+" files remaining.");
-        return failedParts;
+        if(rehearsal&&remaining.Count>0)throw new IOException("Packed rehearsal paused with "+remaining.Count+" files remaining.");
+        return remaining;
     }
     private static byte[] ReadLauncherUpdate(string relative,int limit){
         HttpWebRequest request=(HttpWebRequest)WebRequest.Create(LauncherDownload+relative);

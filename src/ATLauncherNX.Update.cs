@@ -17,30 +17,30 @@ partial class ATLauncherNX
 {
   static List<string> FetchNetList(string root, string url)
   {
-    var evidence = new List<string>();
+    var added = new List<string>();
     // No mirror list is fetched while EnvPatchUrl is set, and the caller then gets an empty list.
-    if (EnvPatchUrl != null) return evidence;
+    if (EnvPatchUrl != null) return added;
     string list;
     int st = HttpGet(url + NoCache(), 8000, out list);
     NetLog("list " + url + " -> " + st);
-    if (st != 200) return evidence;
-    var got = new List<string>();
+    if (st != 200) return added;
+    var listed = new List<string>();
     string host = DefaultGameHost;
-    if (ParseNetList(list, got, ref host) == 0) return evidence;
+    if (ParseNetList(list, listed, ref host) == 0) return added;
     try
-    { string keep = Path.Combine(root, MirrorsCache);
+    { string cache = Path.Combine(root, MirrorsCache);
       // The cache is written only when its normalized content changed, and without a BOM, which
       // avoids rewriting the file on every start.
       string clean = list.Replace("\r\n", "\n").Trim() + "\n";
-      if (!File.Exists(keep) || File.ReadAllText(keep, Encoding.UTF8) != clean)
-        File.WriteAllText(keep, clean, new UTF8Encoding(false)); }
+      if (!File.Exists(cache) || File.ReadAllText(cache, Encoding.UTF8) != clean)
+        File.WriteAllText(cache, clean, new UTF8Encoding(false)); }
     catch { }
     // A valid host from the environment always takes priority over the host given in the list.
     if (!IsHostOrIp(EnvGameHost)) GameHost = host;
-    foreach (var n in got)
+    foreach (var n in listed)
       if (!Mirrors.Exists(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase)))
-        evidence.Add(n);
-    return evidence;
+        added.Add(n);
+    return added;
   }
 
   // ---------------- network and files ----------------
@@ -125,7 +125,7 @@ partial class ATLauncherNX
   static List<Pack> ReadIndex(string v)
   {
     string root = LauncherPaths.Root(AppDomain.CurrentDomain.BaseDirectory);
-    bool clean = false; // хоть раз получили честное «индекса нет»
+    bool noIndex = false; // хоть раз получили честное «индекса нет»
     // On the second pass, mirrors taken from the API list are placed at the front and every mirror
     // not yet marked dead is tried again. If the API adds no new mirrors, the loop ends after one
     // pass.
@@ -138,25 +138,25 @@ partial class ATLauncherNX
         int st = HttpGet(m + "/nx/" + v + "/index.txt" + NoCache(), 10000, out idx);
         NetLog("index " + m + " -> " + st);
         if (st == -1) { deadMirrors.Add(m); continue; }
-        if (st == 404) { clean = true; continue; }
+        if (st == 404) { noIndex = true; continue; }
         if (st != 200) continue;
         string vbase = m + "/nx/" + v;
-        var single = ParseIndex(idx, vbase);
-        if (single.Count == 0) { clean = true; continue; }
+        var found = ParseIndex(idx, vbase);
+        if (found.Count == 0) { noIndex = true; continue; }
         PatchUrl = m;
         Mirrors.AddRange(FetchNetList(root, m + "/nx/mirrors.txt"));
-        return single;
+        return found;
       }
       if (pass == 0)
       {
-        var evidence = FetchNetList(root, ApiUrl + "/launcher_mirrors.txt");
-        if (evidence.Count == 0) break;
-        Mirrors.InsertRange(0, evidence);
+        var added = FetchNetList(root, ApiUrl + "/launcher_mirrors.txt");
+        if (added.Count == 0) break;
+        Mirrors.InsertRange(0, added);
       }
     }
     // An empty list means at least one mirror answered that there is no index for this variant, so
     // there is nothing to install. Only a run where no mirror answered that way counts as offline.
-    if (clean) return new List<Pack>();
+    if (noIndex) return new List<Pack>();
     throw new Exception("offline");
   }
 

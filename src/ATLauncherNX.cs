@@ -157,13 +157,13 @@ partial class ATLauncherNX
         try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { }
         // When this is set, the process runs headless and treats the variable's value as the base
         // folder for net settings, crash reports and diagnostics. No window and no mutex are used.
-        string gbase = Environment.GetEnvironmentVariable("AO_CRASH_ONLY");
-        if (!String.IsNullOrEmpty(gbase))
+        string crashBase = Environment.GetEnvironmentVariable("AO_CRASH_ONLY");
+        if (!String.IsNullOrEmpty(crashBase))
         {
             // Прогон без окна: только проверка отчётов о сбоях и диагностики.
-            try { LoadNet(gbase); } catch { }
-            try { CrashCheck(gbase); } catch { }
-            try { DiagCheck(gbase); } catch { }
+            try { LoadNet(crashBase); } catch { }
+            try { CrashCheck(crashBase); } catch { }
+            try { DiagCheck(crashBase); } catch { }
             return;
         }
         if (Environment.GetEnvironmentVariable("AO_FULL_ONLY") == "1") { FullOnly(); return; }
@@ -260,21 +260,21 @@ partial class ATLauncherNX
     {
         // The serif and sans faces go into separate collections, so a name lookup in one cannot
         // pick up the other's family.
-        PrivateFontCollection pfcMy = new PrivateFontCollection(), pfcLg = new PrivateFontCollection();
-        pfcs.Add(pfcMy); pfcs.Add(pfcLg);
-        var lgS = LoadFamily(pfcLg, "nx_ptserif700.ttf", "PT Serif");
+        PrivateFontCollection sansFonts = new PrivateFontCollection(), serifFonts = new PrivateFontCollection();
+        pfcs.Add(sansFonts); pfcs.Add(serifFonts);
+        var serif = LoadFamily(serifFonts, "nx_ptserif700.ttf", "PT Serif");
         // The regular sans face is loaded only so it is registered. Only the bold file's family is
         // used.
-        LoadFamily(pfcMy, "nx_ptsans400.ttf", "PT Sans");
-        var body = LoadFamily(pfcMy, "nx_ptsans700.ttf", "PT Sans");
-        string led = "Segoe UI";
-        fLogo = F(lgS, led, 23, FontStyle.Bold);
-        fH1 = F(lgS, led, 25, FontStyle.Bold); fHero = F(lgS, led, 50, FontStyle.Bold); fNum = F(lgS, led, 44, FontStyle.Bold);
-        fH2s = F(lgS, led, 22, FontStyle.Bold);
-        fH2 = F(body, led, 16.5f, FontStyle.Bold);
-        fBody = F(body, led, 14.5f, FontStyle.Regular); fBodyB = F(body, led, 16, FontStyle.Bold); fSmall = F(body, led, 13, FontStyle.Regular);
-        fLabel = F(body, led, 11, FontStyle.Bold); fLabelB = F(body, led, 12.5f, FontStyle.Bold);
-        fBtn = F(body, led, 22, FontStyle.Bold); fBtnS = F(body, led, 14, FontStyle.Bold);
+        LoadFamily(sansFonts, "nx_ptsans400.ttf", "PT Sans");
+        var body = LoadFamily(sansFonts, "nx_ptsans700.ttf", "PT Sans");
+        string fallback = "Segoe UI";
+        fLogo = F(serif, fallback, 23, FontStyle.Bold);
+        fH1 = F(serif, fallback, 25, FontStyle.Bold); fHero = F(serif, fallback, 50, FontStyle.Bold); fNum = F(serif, fallback, 44, FontStyle.Bold);
+        fH2s = F(serif, fallback, 22, FontStyle.Bold);
+        fH2 = F(body, fallback, 16.5f, FontStyle.Bold);
+        fBody = F(body, fallback, 14.5f, FontStyle.Regular); fBodyB = F(body, fallback, 16, FontStyle.Bold); fSmall = F(body, fallback, 13, FontStyle.Regular);
+        fLabel = F(body, fallback, 11, FontStyle.Bold); fLabelB = F(body, fallback, 12.5f, FontStyle.Bold);
+        fBtn = F(body, fallback, 22, FontStyle.Bold); fBtnS = F(body, fallback, 14, FontStyle.Bold);
     }
 
     static void BuildForm()
@@ -311,12 +311,12 @@ partial class ATLauncherNX
         // only redrawn while busy or before the first server check.
         timer.Tick += delegate { tick += 0.033f; if (tick > 6283) tick = 0; if (Busy() || !serverChecked) form.Invalidate(); };
         timer.Start();
-        var fresh = new System.Windows.Forms.Timer();
-        fresh.Interval = 60000;
+        var refresh = new System.Windows.Forms.Timer();
+        refresh.Interval = 60000;
         // Each refresh starts new threads. fetchingNews and fetchingStatus keep overlapping runs
         // from piling up.
-        fresh.Tick += delegate { new Thread(FetchStatus) { IsBackground = true }.Start(); new Thread(FetchNews) { IsBackground = true }.Start(); };
-        fresh.Start();
+        refresh.Tick += delegate { new Thread(FetchStatus) { IsBackground = true }.Start(); new Thread(FetchNews) { IsBackground = true }.Start(); };
+        refresh.Start();
         form.Shown += delegate
         {
             new Thread(FetchStatus) { IsBackground = true }.Start();
@@ -427,14 +427,14 @@ partial class ATLauncherNX
         // minimised.
         bgCache = new Bitmap(Math.Max(1, px.Width), Math.Max(1, px.Height));
         bgCacheSize = px;
-        using (Graphics g2 = Graphics.FromImage(bgCache))
+        using (Graphics g = Graphics.FromImage(bgCache))
         {
-            g2.SmoothingMode = SmoothingMode.AntiAlias;
-            g2.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            g2.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            g2.ScaleTransform(SC, SC);
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+            g.ScaleTransform(SC, SC);
             var rc = new Rectangle(0, 0, W0, H0);
-            using (var t = new SolidBrush(Bg0)) g2.FillRectangle(t, rc);
+            using (var fill = new SolidBrush(Bg0)) g.FillRectangle(fill, rc);
             try
             {
                 if (bgArt == null) { var s = Res("nx_bg.jpg"); if (s != null) bgArt = Image.FromStream(s); }
@@ -445,7 +445,7 @@ partial class ATLauncherNX
                     // off at those proportions.
                     float scale = Math.Max(W0 / (float)bgArt.Width, H0 / (float)bgArt.Height);
                     float dw = bgArt.Width * scale, dh = bgArt.Height * scale;
-                    g2.DrawImage(bgArt, (W0 - dw) * 0.75f, (H0 - dh) * 0.4f, dw, dh);
+                    g.DrawImage(bgArt, (W0 - dw) * 0.75f, (H0 - dh) * 0.4f, dw, dh);
                 }
             }
             catch { }
@@ -456,7 +456,7 @@ partial class ATLauncherNX
                 blend.Colors = new[] { Color.FromArgb(235, Bg0), Color.FromArgb(170, Bg0), Color.FromArgb(40, Bg0), Color.FromArgb(70, Bg0) };
                 blend.Positions = new[] { 0f, 0.42f, 0.72f, 1f };
                 lg.InterpolationColors = blend;
-                g2.FillRectangle(lg, rc);
+                g.FillRectangle(lg, rc);
             }
             // Вертикальная виньетка: затемнение сверху и снизу, середина почти прозрачна.
             using (var gv = new LinearGradientBrush(new Rectangle(0, 0, W0, H0), Color.Black, Color.Black, 90f))
@@ -469,9 +469,9 @@ partial class ATLauncherNX
                 };
                 bv.Positions = new[] { 0f, 0.16f, 0.55f, 0.80f, 1f };
                 gv.InterpolationColors = bv;
-                g2.FillRectangle(gv, rc);
+                g.FillRectangle(gv, rc);
             }
-            Glow(g2, Gold, 140, 170, 520, 26);
+            Glow(g, Gold, 140, 170, 520, 26);
         }
     }
 

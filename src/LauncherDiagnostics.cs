@@ -69,7 +69,7 @@ static class LauncherDiagnostics {
     /// an exception is reported as "Unavailable".
     /// </summary>
     public static string SignatureStatus(string executable) {
-        const int InvalidName=-2146762496; // TRUST_E_NOSIGNATURE
+        const int NoSignature=-2146762496; // TRUST_E_NOSIGNATURE
         IntPtr filePointer=IntPtr.Zero;
         IntPtr infoPointer=IntPtr.Zero;
         try {
@@ -92,7 +92,7 @@ static class LauncherDiagnostics {
             // Only zero counts as valid. The no-signature code is reported separately and every
             // other result is grouped as a verification error, with the raw HRESULT kept in hex
             // for support.
-            string verdict=result==0?"ValidCached":result==InvalidName?"NotSigned":"VerificationError";
+            string verdict=result==0?"ValidCached":result==NoSignature?"NotSigned":"VerificationError";
             return verdict+" (WinVerifyTrust/cache-only 0x"+result.ToString("X8",CultureInfo.InvariantCulture)+")";
         } catch(Exception ex) {
             return "Unavailable ("+ex.GetType().Name+")";
