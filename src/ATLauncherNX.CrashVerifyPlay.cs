@@ -227,7 +227,7 @@ partial class ATLauncherNX
         catch { return null; }
     }
 
-    private static string J(string v)
+    private static string JsonString(string v)
     {
         StringBuilder q = new StringBuilder("\"");
         string s = v ?? "";
@@ -264,10 +264,10 @@ partial class ATLauncherNX
     private static string CrashMeta(string root, FileInfo fi, string sha)
     {
         StringBuilder m = MetaBase(root);
-        m.Append(",\"dump_mtime_utc\":").Append(J(fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)));
+        m.Append(",\"dump_mtime_utc\":").Append(JsonString(fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)));
         m.Append(",\"dump_size\":").Append(fi.Length);
-        m.Append(",\"dump_sha1\":").Append(J(sha));
-        m.Append(",\"sent_utc\":").Append(J(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ",
+        m.Append(",\"dump_sha1\":").Append(JsonString(sha));
+        m.Append(",\"sent_utc\":").Append(JsonString(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ",
             System.Globalization.CultureInfo.InvariantCulture)));
         return m.Append('}').ToString();
     }
@@ -331,15 +331,15 @@ partial class ATLauncherNX
         string gameLang = "";
         try { gameLang = CurrentGameLang(); } catch { }
         StringBuilder meta = new StringBuilder("{");
-        meta.Append("\"login\":").Append(J(login));
-        meta.Append(",\"game_version\":").Append(J(LocalVersion(root)));
-        meta.Append(",\"variant\":").Append(J(LocalVariant(root)));
-        meta.Append(",\"game_lang\":").Append(J(gameLang));
-        meta.Append(",\"launcher\":").Append(J(LauncherVersion));
-        meta.Append(",\"launcher_md5\":").Append(J(selfMd5));
-        meta.Append(",\"exe_md5\":").Append(J(exeMd5));
-        meta.Append(",\"windows\":").Append(J(windows));
-        meta.Append(",\"gpu\":").Append(J(string.Join(" | ", gpus.ToArray())));
+        meta.Append("\"login\":").Append(JsonString(login));
+        meta.Append(",\"game_version\":").Append(JsonString(LocalVersion(root)));
+        meta.Append(",\"variant\":").Append(JsonString(LocalVariant(root)));
+        meta.Append(",\"game_lang\":").Append(JsonString(gameLang));
+        meta.Append(",\"launcher\":").Append(JsonString(LauncherVersion));
+        meta.Append(",\"launcher_md5\":").Append(JsonString(selfMd5));
+        meta.Append(",\"exe_md5\":").Append(JsonString(exeMd5));
+        meta.Append(",\"windows\":").Append(JsonString(windows));
+        meta.Append(",\"gpu\":").Append(JsonString(string.Join(" | ", gpus.ToArray())));
         return meta;
     }
 
@@ -475,7 +475,7 @@ partial class ATLauncherNX
                             ? cloudNetwork.DownloadRanged(host + EscapePath(rel), tmp,
                                   exactLength, null, 1, dstFile, 4194304L, 4)
                             : patchNetwork.Download(host + EscapePath(rel), tmp, exactLength,
-                                  (Action<long>)null, 1, dstFile);
+                                  null, 1, dstFile);
                         if (!downloaded)
                             throw new IOException("File download failed.");
                         if (Sha1(tmp) == sha) { verified = true; break; }

@@ -68,13 +68,13 @@ partial class ATLauncherNX
       if (missed.Count == 0) return;
       var json = MetaBase(root);
       json.Append(",\"kind\":\"diag\"");
-      json.Append(",\"screens\":").Append(J(ScreensInfo()));
-      json.Append(",\"game_resolution\":").Append(J(GameResolution(root)));
+      json.Append(",\"screens\":").Append(JsonString(ScreensInfo()));
+      json.Append(",\"game_resolution\":").Append(JsonString(GameResolution(root)));
       json.Append(",\"files\":[");
       for (var i = 0; i < missed.Count; i++)
-        json.Append(i > 0 ? "," : "").Append("{\"name\":").Append(J(missed[i][0])).Append(",\"sha1\":").Append(J(missed[i][1])).Append(",\"file_size\":").Append(missed[i][2]).Append(",\"tail_size\":").Append(tails[missed[i][0]].Length).Append(",\"mtime_utc\":").Append(J(missed[i][3])).Append('}');
+        json.Append(i > 0 ? "," : "").Append("{\"name\":").Append(JsonString(missed[i][0])).Append(",\"sha1\":").Append(JsonString(missed[i][1])).Append(",\"file_size\":").Append(missed[i][2]).Append(",\"tail_size\":").Append(tails[missed[i][0]].Length).Append(",\"mtime_utc\":").Append(JsonString(missed[i][3])).Append('}');
       json.Append(']');
-      json.Append(",\"sent_utc\":").Append(J(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)));
+      json.Append(",\"sent_utc\":").Append(JsonString(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)));
       var meta = json.Append('}').ToString();
       byte[] body;
       using (var buffer = new MemoryStream())

@@ -57,7 +57,7 @@ partial class ATLauncherNX {
         try{
             using(Stream input=entry.Open())using(FileStream output=new FileStream(staged,FileMode.CreateNew,FileAccess.Write,FileShare.None)){
                 long left=f.Size;byte[] b=new byte[65536];
-                while(left>0){int n=input.Read(b,0,(int)Math.Min(left,(long)b.Length));if(n==0)throw new InvalidDataException("Truncated packed file: "+f.Rel);output.Write(b,0,n);left-=n;}
+                while(left>0){int n=input.Read(b,0,(int)Math.Min(left,b.Length));if(n==0)throw new InvalidDataException("Truncated packed file: "+f.Rel);output.Write(b,0,n);left-=n;}
                 // Reading one byte past the declared size turns an entry longer than the catalog
                 // says into an error, not a silent truncation.
                 if(input.ReadByte()!=-1)throw new InvalidDataException("Oversized packed file: "+f.Rel);

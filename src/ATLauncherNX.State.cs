@@ -65,7 +65,7 @@ static readonly Dictionary<string, Rectangle> hits = new Dictionary<string, Rect
 static string hover = null;
 
 // ---------- localisation ----------
-static readonly Dictionary<string,string[]> T = new Dictionary<string,string[]>{
+static readonly Dictionary<string,string[]> Translations = new Dictionary<string,string[]>{
     {"checking", new[]{"Проверяем обновления…","Checking for updates…","Buscando actualizaciones…"}},
     {"updated",  new[]{"Обновлено","Updated","Actualizado"}},
     {"checked",  new[]{"Проверено","Checked","Comprobado"}},
@@ -131,7 +131,7 @@ static string statusExtra = "";
 // ---------- bundled typography ----------
 static readonly List<System.Drawing.Text.PrivateFontCollection> pfcs=new List<System.Drawing.Text.PrivateFontCollection>();
 static readonly List<IntPtr> fontMem=new List<IntPtr>();
-static float SC=1f;
+static float Scale=1f;
 
 static bool showSettings=false;
 static bool settingsError=false;

@@ -120,7 +120,7 @@ partial class ATLauncherNX
         string[] row;
         // A row shorter than the chosen column falls back to English, and a missing key shows the
         // key itself. Rows must have at least two entries.
-        return T.TryGetValue(key, out row) ? row[i < row.Length ? i : 1] : key;
+        return Translations.TryGetValue(key, out row) ? row[i < row.Length ? i : 1] : key;
     }
     static void Status(string key, string extra = "") { statusKey = key; statusText = t(key) + extra; statusExtra = extra; }
     /// <summary>
@@ -248,7 +248,7 @@ partial class ATLauncherNX
         // Logging is opt-in through AO_FONTLOG=1. Any failure to write is ignored.
         try { if (Environment.GetEnvironmentVariable("AO_FONTLOG") == "1") File.AppendAllText(Path.Combine(Path.GetTempPath(), "nx_fonts.log"), m + Environment.NewLine); } catch { }
     }
-    static Font F(FontFamily fam, string fallback, float px, FontStyle st)
+    static Font MakeFont(FontFamily fam, string fallback, float px, FontStyle st)
     {
         try { if (fam != null) return new Font(fam, px, st, GraphicsUnit.Pixel); }
         catch (Exception ex) { FontLog(fam.Name + " " + st + ": " + ex.Message); }
@@ -268,13 +268,13 @@ partial class ATLauncherNX
         LoadFamily(sansFonts, "nx_ptsans400.ttf", "PT Sans");
         var body = LoadFamily(sansFonts, "nx_ptsans700.ttf", "PT Sans");
         string fallback = "Segoe UI";
-        fLogo = F(serif, fallback, 23, FontStyle.Bold);
-        fH1 = F(serif, fallback, 25, FontStyle.Bold); fHero = F(serif, fallback, 50, FontStyle.Bold); fNum = F(serif, fallback, 44, FontStyle.Bold);
-        fH2s = F(serif, fallback, 22, FontStyle.Bold);
-        fH2 = F(body, fallback, 16.5f, FontStyle.Bold);
-        fBody = F(body, fallback, 14.5f, FontStyle.Regular); fBodyB = F(body, fallback, 16, FontStyle.Bold); fSmall = F(body, fallback, 13, FontStyle.Regular);
-        fLabel = F(body, fallback, 11, FontStyle.Bold); fLabelB = F(body, fallback, 12.5f, FontStyle.Bold);
-        fBtn = F(body, fallback, 22, FontStyle.Bold); fBtnS = F(body, fallback, 14, FontStyle.Bold);
+        fLogo = MakeFont(serif, fallback, 23, FontStyle.Bold);
+        fH1 = MakeFont(serif, fallback, 25, FontStyle.Bold); fHero = MakeFont(serif, fallback, 50, FontStyle.Bold); fNum = MakeFont(serif, fallback, 44, FontStyle.Bold);
+        fH2s = MakeFont(serif, fallback, 22, FontStyle.Bold);
+        fH2 = MakeFont(body, fallback, 16.5f, FontStyle.Bold);
+        fBody = MakeFont(body, fallback, 14.5f, FontStyle.Regular); fBodyB = MakeFont(body, fallback, 16, FontStyle.Bold); fSmall = MakeFont(body, fallback, 13, FontStyle.Regular);
+        fLabel = MakeFont(body, fallback, 11, FontStyle.Bold); fLabelB = MakeFont(body, fallback, 12.5f, FontStyle.Bold);
+        fBtn = MakeFont(body, fallback, 22, FontStyle.Bold); fBtnS = MakeFont(body, fallback, 14, FontStyle.Bold);
     }
 
     static void BuildForm()
@@ -283,15 +283,15 @@ partial class ATLauncherNX
         form.Text = "Atlantica NX";
         // Sets the starting scale from the system DPI. It is never below 1, so the layout never
         // shrinks under 96 DPI.
-        using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) SC = Math.Max(1f, g.DpiX / 96f);
-        form.ClientSize = new Size((int)(W0 * SC), (int)(H0 * SC));
+        using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) Scale = Math.Max(1f, g.DpiX / 96f);
+        form.ClientSize = new Size((int)(W0 * Scale), (int)(H0 * Scale));
         form.HandleCreated += delegate
         {
             try
             {
                 int dpi = GetDpiForWindow(form.Handle);
                 // Масштаб по фактическому DPI окна.
-                if (dpi > 0 && Math.Abs(dpi / 96f - SC) > 0.01f) { SC = Math.Max(1f, dpi / 96f); form.ClientSize = new Size((int)(W0 * SC), (int)(H0 * SC)); }
+                if (dpi > 0 && Math.Abs(dpi / 96f - Scale) > 0.01f) { Scale = Math.Max(1f, dpi / 96f); form.ClientSize = new Size((int)(W0 * Scale), (int)(H0 * Scale)); }
             }
             catch { }
         };
@@ -330,16 +330,16 @@ partial class ATLauncherNX
     /// <summary>
     /// Converts device pixels back to the 1100×680 layout coordinates used by hit rectangles.
     /// </summary>
-    static Point P(MouseEventArgs e) { return new Point((int)(e.X / SC), (int)(e.Y / SC)); }
+    static Point LayoutPoint(MouseEventArgs e) { return new Point((int)(e.X / Scale), (int)(e.Y / Scale)); }
 
     // Новый DPI: пересчитать масштаб и размер окна, перерисовать кадр.
     internal static void OnDpiChanged(int dpi, Rectangle suggested)
     {
-        SC = Math.Max(1f, dpi / 96f);
+        Scale = Math.Max(1f, dpi / 96f);
         // The suggested bounds are applied first, then the client size is forced back to the
         // scaled layout size.
         form.Bounds = suggested;
-        form.ClientSize = new Size((int)(W0 * SC), (int)(H0 * SC));
+        form.ClientSize = new Size((int)(W0 * Scale), (int)(H0 * Scale));
         form.Invalidate();
     }
 
@@ -353,14 +353,14 @@ partial class ATLauncherNX
     }
     static void DragWindow(object sender, MouseEventArgs e)
     {
-        if (HitAt(P(e)) != null) return;
+        if (HitAt(LayoutPoint(e)) != null) return;
         // Окно перетаскивается за шапку высотой 64 px.
-        if (e.Button == MouseButtons.Left && P(e).Y < 64) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 2, 0); }
+        if (e.Button == MouseButtons.Left && LayoutPoint(e).Y < 64) { ReleaseCapture(); SendMessage(form.Handle, 0xA1, 2, 0); }
     }
 
     static void MouseMoveAll(object sender, MouseEventArgs e)
     {
-        string h = HitAt(P(e));
+        string h = HitAt(LayoutPoint(e));
         if (h == hover) return;
         hover = h;
         form.Cursor = h != null ? Cursors.Hand : Cursors.Default;
@@ -369,7 +369,7 @@ partial class ATLauncherNX
     static void ClickAll(object sender, MouseEventArgs e)
     {
         if (e.Button != MouseButtons.Left) return;
-        string h = HitAt(P(e));
+        string h = HitAt(LayoutPoint(e));
         if (h == null) return;
         if (h == "close") { form.Close(); return; }
         if (h == "min") form.WindowState = FormWindowState.Minimized;
@@ -432,7 +432,7 @@ partial class ATLauncherNX
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            g.ScaleTransform(SC, SC);
+            g.ScaleTransform(Scale, Scale);
             var rc = new Rectangle(0, 0, W0, H0);
             using (var fill = new SolidBrush(Bg0)) g.FillRectangle(fill, rc);
             try
@@ -485,7 +485,7 @@ partial class ATLauncherNX
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        g.ScaleTransform(SC, SC); // дальше — логическая система координат макета, 1100×680
+        g.ScaleTransform(Scale, Scale); // дальше — логическая система координат макета, 1100×680
         var rc = new Rectangle(0, 0, W0, H0);
         // Hit areas are rebuilt on every paint, so clicks always match what was last drawn.
         hits.Clear();

@@ -6,7 +6,7 @@ internal static class LauncherFiles {
  /// Appends a random 32-hex-digit name so concurrent or leftover staging files never collide; the
  /// result is re-checked because the suffix changes the path.
  /// </summary>
- public static string Unique(string target, string suffix){target=LauncherPaths.CheckAbsolute(target);string file=target+suffix+"."+Guid.NewGuid().ToString("N");file=LauncherPaths.CheckAbsolute(file);return file;}
+ public static string Unique(string target, string suffix){target=LauncherPaths.CheckAbsolute(target);return LauncherPaths.CheckAbsolute(target+suffix+"."+Guid.NewGuid().ToString("N"));}
  /// <summary>
  /// CreateNew fails if the file exists, so a stale staging file is never reused; WriteThrough
  /// pushes writes past the OS cache.
@@ -26,7 +26,7 @@ internal static class LauncherFiles {
  /// <summary>
  /// Returns uppercase hex with no separators, the form the journal and manifests compare against.
  /// </summary>
- public static string Hash(string path,bool sha1){path=LauncherPaths.CheckAbsolute(path);using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read))using(HashAlgorithm algorithm=sha1?(HashAlgorithm)SHA1.Create():(HashAlgorithm)SHA256.Create())return BitConverter.ToString(algorithm.ComputeHash(stream)).Replace("-","");}
+ public static string Hash(string path,bool sha1){path=LauncherPaths.CheckAbsolute(path);using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read))using(HashAlgorithm algorithm=sha1?(HashAlgorithm)SHA1.Create():SHA256.Create())return BitConverter.ToString(algorithm.ComputeHash(stream)).Replace("-","");}
  public static void Replace(string root,string temporary,string destination,string backupDirectory){
   // File.Replace and the later move need source and destination in the same directory, so staging
   // elsewhere is refused.

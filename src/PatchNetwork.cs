@@ -413,7 +413,7 @@ internal sealed class PatchNetwork : IDisposable
                     {
                         int index = Interlocked.Increment(ref next);
                         if (index >= chunks) break;
-                        long start = (long)index * chunk;
+                        long start = index * chunk;
                         long length = Math.Min(chunk, expected - start);
                         // Return codes are 0 for done, 1 for failure, and 2 when the server
                         // ignored Range.
