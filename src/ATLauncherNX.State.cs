@@ -51,8 +51,8 @@ static string gameVersion="";
 static string variant = "hd";
 /// <summary>
 /// Each network instance logs under its own category so mirror, cloud and full-install traffic can
-/// be told apart. Where two extra arguments are given, they are a byte size and a count passed to
-/// PatchNetwork.
+/// be told apart. Where two extra arguments are given, they are PatchNetwork's rate in bytes per
+/// second and its connection count.
 /// </summary>
 static readonly PatchNetwork patchNetwork=new PatchNetwork(m=>LauncherDiagnostics.Record("network",m));
 static readonly PatchNetwork cloudNetwork=new PatchNetwork(m=>LauncherDiagnostics.Record("network-cloud",m),1024L*1024*1024,4);
@@ -168,8 +168,8 @@ static readonly TimeSpan DiagMinGap=TimeSpan.FromHours(1);
 static readonly PatchNetwork fastNetwork = new PatchNetwork(m => LauncherDiagnostics.Record("network-full", m),1024L*1024*1024,4);
 
 /// <summary>
-/// Full-pack downloads use a 28 MB size with 24 as the count, unlike the 1 GB and 4 given to the
-/// cloud and fast instances.
+/// Full-pack downloads use a rate of 28 MiB per second over 24 connections, unlike the 1 GiB per
+/// second and 4 connections given to the cloud and fast instances.
 /// </summary>
 static readonly PatchNetwork fullPackNetwork=new PatchNetwork(m=>LauncherDiagnostics.Record("network-full-packs",m),
     28L*1024*1024,24);
