@@ -172,5 +172,5 @@ static readonly PatchNetwork fastNetwork = new PatchNetwork(m => LauncherDiagnos
 /// second and 4 connections given to the cloud and fast instances.
 /// </summary>
 static readonly PatchNetwork fullPackNetwork=new PatchNetwork(m=>LauncherDiagnostics.Record("network-full-packs",m),
-    28L*1024*1024,24);
+    28L*1024*1024,FullPackThreads);
 }
